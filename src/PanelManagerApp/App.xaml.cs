@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PanelManagerApp;
+
+public partial class App : Application
+{
+}
