@@ -13,6 +13,7 @@ public static class MouseInput
                        MOUSEEVENTF_RIGHTDOWN = 0x0008, MOUSEEVENTF_RIGHTUP = 0x0010;
     private const uint KEYEVENTF_EXTENDEDKEY = 0x0001, KEYEVENTF_KEYUP = 0x0002;
     private const ushort VK_RMENU = 0xA5;
+    private const ushort AltScanCode = 0x38;   // with the extended flag: right Alt, for games that read scan codes
 
     [StructLayout(LayoutKind.Sequential)]
     private struct MOUSEINPUT { public int dx, dy; public uint mouseData, dwFlags, time; public nint dwExtraInfo; }
@@ -62,11 +63,11 @@ public static class MouseInput
     {
         MoveTo(x, y);
         Thread.Sleep(80);
-        Key(VK_RMENU, KEYEVENTF_EXTENDEDKEY);
+        RightAlt(KEYEVENTF_EXTENDEDKEY);
         Thread.Sleep(80);
         Click();
         Thread.Sleep(80);
-        Key(VK_RMENU, KEYEVENTF_EXTENDEDKEY | KEYEVENTF_KEYUP);
+        RightAlt(KEYEVENTF_EXTENDEDKEY | KEYEVENTF_KEYUP);
     }
 
     /// <summary>A left click at the cursor with the button held long enough for a game to see it.</summary>
@@ -80,8 +81,8 @@ public static class MouseInput
     private static void Mouse(uint flags, int dx = 0, int dy = 0) =>
         Send(new INPUT { type = INPUT_MOUSE, u = new InputUnion { mi = new MOUSEINPUT { dx = dx, dy = dy, dwFlags = flags, dwExtraInfo = Signature } } });
 
-    private static void Key(ushort vk, uint flags) =>
-        Send(new INPUT { type = INPUT_KEYBOARD, u = new InputUnion { ki = new KEYBDINPUT { wVk = vk, dwFlags = flags, dwExtraInfo = Signature } } });
+    private static void RightAlt(uint flags) =>
+        Send(new INPUT { type = INPUT_KEYBOARD, u = new InputUnion { ki = new KEYBDINPUT { wVk = VK_RMENU, wScan = AltScanCode, dwFlags = flags, dwExtraInfo = Signature } } });
 
     private static void Send(INPUT input) => SendInput(1, [input], Marshal.SizeOf<INPUT>());
 }
