@@ -10,8 +10,8 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.FlightSimulator.SimConnect;
 
-public enum SIMCONNECT_DATATYPE { INVALID, INT32, INT64, FLOAT32, FLOAT64, STRING8, STRING32, STRING64, STRING128, STRING256 }
-public enum SIMCONNECT_PERIOD { NEVER, ONCE, VISUAL_FRAME, SIM_FRAME, SECOND }
+public enum SIMCONNECT_DATATYPE { FLOAT64 = 4, STRING64 = 7, STRING256 = 9 }
+public enum SIMCONNECT_PERIOD { NEVER = 0, SIM_FRAME = 3, SECOND = 4 }
 [Flags] public enum SIMCONNECT_DATA_REQUEST_FLAG { DEFAULT = 0, CHANGED = 1 }
 public enum SIMCONNECT_DATA_SET_FLAG { DEFAULT = 0 }
 public enum SIMCONNECT_EVENT_FLAG { DEFAULT = 0, GROUPID_IS_PRIORITY = 0x10 }
@@ -27,7 +27,6 @@ public class SIMCONNECT_RECV_EXCEPTION : SIMCONNECT_RECV { public uint dwExcepti
 public class SIMCONNECT_RECV_SIMOBJECT_DATA : SIMCONNECT_RECV
 {
     public uint dwRequestID;
-    public uint dwDefineID;
     public object[] dwData = [];
 }
 
@@ -199,8 +198,8 @@ public sealed class SimConnect : IDisposable
         _pump.Dispose();
     }
 
-    // Answers each request from the variable table: every pump for frame periods, once a second
-    // for SECOND, and only when a value moved for CHANGED.
+    // Answers each request from the variable table: every pump for SIM_FRAME, once a second for
+    // SECOND, and only when a value moved for CHANGED.
     private void Pump()
     {
         long tick = Interlocked.Increment(ref _ticks);
@@ -210,7 +209,6 @@ public sealed class SimConnect : IDisposable
             {
                 if (r.Period == SIMCONNECT_PERIOD.NEVER) continue;
                 if (r.Period == SIMCONNECT_PERIOD.SECOND && tick % (1000 / PumpMs) != 1) continue;
-                if (r.Period == SIMCONNECT_PERIOD.ONCE && r.LastSent != null) continue;
                 if (!_definitions.TryGetValue(r.DefineId, out var names) || !_structs.TryGetValue(r.DefineId, out var type))
                 {
                     Post(() => OnRecvException?.Invoke(this, new SIMCONNECT_RECV_EXCEPTION { dwException = 1 }));
@@ -223,7 +221,7 @@ public sealed class SimConnect : IDisposable
                 r.LastSent = key;
                 var data = new SIMCONNECT_RECV_SIMOBJECT_DATA
                 {
-                    dwRequestID = r.RequestId, dwDefineID = r.DefineId, dwData = [Fill(type, values)],
+                    dwRequestID = r.RequestId, dwData = [Fill(type, values)],
                 };
                 Post(() => OnRecvSimobjectData?.Invoke(this, data));
             }
