@@ -104,7 +104,7 @@ public sealed class PopOutSequencer(SimConnectManager sim)
         FrameCamera(profile);
         if (!NativeMethods.EnsureForeground(main, 2000)) return "the sim window would not come to the front";
         var before = new HashSet<nint>(NativeMethods.GetProcessWindows(pid));
-        var (x, y) = SourcePoint(main, panel);
+        var (x, y) = SourcePoint(main, panel.SourceXPercent, panel.SourceYPercent);
         MouseInput.RightAltClick(x, y);
 
         var deadline = Environment.TickCount64 + PopOutTimeoutMs;
@@ -133,14 +133,13 @@ public sealed class PopOutSequencer(SimConnectManager sim)
         if (f.PitchDegrees is not null || f.YawDegrees is not null) PointCamera(f.PitchDegrees ?? 0, f.YawDegrees ?? 0);
     }
 
-    // The panel's source point (fractions of the sim's client area) in screen pixels.
-    private static (int X, int Y) SourcePoint(nint main, ProfilePanel panel)
+    // A point given in fractions of the sim's client area, in screen pixels.
+    private static (int X, int Y) SourcePoint(nint main, double fx, double fy)
     {
         NativeMethods.GetClientRect(main, out var rc);
         var origin = new NativeMethods.POINT();
         NativeMethods.ClientToScreen(main, ref origin);
-        return (origin.X + (int)Math.Round(panel.SourceXPercent * rc.Right),
-                origin.Y + (int)Math.Round(panel.SourceYPercent * rc.Bottom));
+        return (origin.X + (int)Math.Round(fx * rc.Right), origin.Y + (int)Math.Round(fy * rc.Bottom));
     }
 
     // Moves the window onto LCD origin + the panel's target; the sim may resize a window after a
@@ -171,10 +170,8 @@ public sealed class PopOutSequencer(SimConnectManager sim)
     {
         var (_, main) = NativeMethods.FindSimWindow();
         if (main == IntPtr.Zero || !NativeMethods.EnsureForeground(main, 2000)) return false;
-        NativeMethods.GetClientRect(main, out var rc);
-        var center = new NativeMethods.POINT { X = rc.Right / 2, Y = rc.Bottom / 2 };
-        NativeMethods.ClientToScreen(main, ref center);
-        MouseInput.MoveTo(center.X, center.Y);
+        var (cx, cy) = SourcePoint(main, 0.5, 0.5);
+        MouseInput.MoveTo(cx, cy);
 
         double degPerPxX = 0.1, degPerPxY = 0.1;
         for (int attempt = 0; attempt < 10; attempt++)
@@ -209,7 +206,7 @@ public sealed class PopOutSequencer(SimConnectManager sim)
         NativeMethods.EnsureForeground(main, 2000);
         foreach (var p in profile.Panels.Where(p => !p.IsAppRendered))
         {
-            var (x, y) = SourcePoint(main, p);
+            var (x, y) = SourcePoint(main, p.SourceXPercent, p.SourceYPercent);
             MouseInput.MoveTo(x, y);
             Log?.Invoke(this, $"[trace] {p.Name}: ({x},{y}) from {p.SourceXPercent:F4}, {p.SourceYPercent:F4}");
             if (ct.WaitHandle.WaitOne(1500)) { Log?.Invoke(this, "Stopped."); return; }
