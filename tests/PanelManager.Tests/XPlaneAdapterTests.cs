@@ -87,12 +87,12 @@ public sealed class XPlaneAdapterTests : IDisposable
 
         Answer(("sim/cockpit2/autopilot/heading_dial_deg_mag_pilot", 270f),
                ("sim/cockpit2/gauges/actuators/artificial_horizon_adjust_deg_pilot", -2f),
-               ("sim/version/xplane_internal_version", 12006f));
+               ("sim/version/xplane_internal_version", 120400f));
         Wait.Until(() => frames.Count == 2);
         var second = frames.Last();
         Assert.True(second.HasKnobData);
         Assert.Equal((30.01f, 270, -2), ((float)second.BaroInHg, second.HeadingBugDegrees, second.HorizonAdjustDegrees));
-        Assert.Equal(12006, _adapter.XPlaneVersion);
+        Assert.Equal(12040, _adapter.XPlaneVersion);
 
         var names = Bytes("sim/aircraft/view/acf_ICAO", "C172", 8)
             .Concat(Bytes("sim/aircraft/view/acf_ui_name", "Cessna 172 SP Skyhawk", 64)).ToArray();

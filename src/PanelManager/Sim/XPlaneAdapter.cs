@@ -64,7 +64,8 @@ public sealed class XPlaneAdapter
     public event EventHandler<XPlaneFlightData>? FlightDataUpdated;
 
     public bool IsConnected => _connected;
-    /// <summary>X-Plane's version as it reports it, e.g. 11550 for 11.55; 12000 and up is X-Plane 12; 0 while unknown.</summary>
+    /// <summary>sim/version/xplane_internal_version (build number, 115501 for 11.55r1) divided by 10: 11550 for 11.55,
+    /// 12000 and up for X-Plane 12; 0 while unknown.</summary>
     public int XPlaneVersion { get; private set; }
     /// <summary>The sim value X-Plane profiles carry.</summary>
     public string ProfileSimTag => "xplane";
@@ -168,7 +169,7 @@ public sealed class XPlaneAdapter
             Log?.Invoke(this, "[xplane] connected.");
             Connected?.Invoke(this, EventArgs.Empty);
         }
-        if (_seen[VersionIndex]) XPlaneVersion = (int)_values[VersionIndex];
+        if (_seen[VersionIndex]) XPlaneVersion = (int)_values[VersionIndex] / 10;
         if (names) ReportAircraft();
         if (gauges) FlightDataUpdated?.Invoke(this, Frame());
     }
