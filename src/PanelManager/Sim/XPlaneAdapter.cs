@@ -195,8 +195,9 @@ public sealed class XPlaneAdapter
     {
         for (int i = IcaoIndex; i < SubscriptionCount; i++) if (!_seen[i]) return;
         string icao = Text(IcaoIndex, IcaoBytes), model = Text(NameIndex, NameBytes);
-        if (model.Length == 0 || icao + "\n" + model == _aircraftKey) return;
-        _aircraftKey = icao + "\n" + model;
+        string key = icao + "\n" + model;
+        if (model.Length == 0 || key == _aircraftKey) return;
+        _aircraftKey = key;
         Log?.Invoke(this, $"[xplane] aircraft: {model} ({icao})");
         AircraftChanged?.Invoke(this, new XPlaneAircraftEventArgs(icao, model));
     }
