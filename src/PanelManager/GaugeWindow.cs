@@ -721,9 +721,10 @@ public sealed class GaugeWindow : Window
             return BuildVectorAirspeedVisual();
 
         var canvas = NewGaugeCanvas();
-        // Twelve positions 30° apart. Indices 5–7 are left blank, so there are labelled scales on
-        // each side of the left-hand 0.
-        DrawFallbackDial(canvas, i => i switch
+        // Twelve positions 30° apart. The dial starts at the top, so the labels are shifted three
+        // places to put 0 on the left, where the needle rests at zero. Labels 5–7 are left blank,
+        // so there are labelled scales on each side of the left-hand 0.
+        DrawFallbackDial(canvas, i => ((i + 3) % 12) switch
         {
             0 => "0",
             1 => ".5",
