@@ -132,12 +132,16 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        // Gauge windows and the mask are separate top-level windows; they are closed with the main
-        // window.
+        // Gauge and image windows, the mask, the prompts and the toast are separate top-level
+        // windows; they are closed with the main window, or they would keep the app running.
         Closed += (_, _) =>
         {
             foreach (var g in _gauges) g.Close();
+            foreach (var w in _imageWins) w.Close();
             _mask.Close();
+            HideOverlayPrompt();
+            _updatePromptWin?.Close();
+            _toast?.Close();
         };
         LoadProfiles();
         _ = CheckProfileUpdatesAsync();
@@ -1033,6 +1037,9 @@ public partial class MainWindow : Window
         BuildPanelTiles(profile, "queued");
         StartRunProgress(profile);
         ShowRunToast();
+        // Saved before minimising so the finally block can put back exactly the state the user
+        // had, also after a gauge-only run, which never minimises.
+        _preRunWindowState = WindowState;
         // Only panels the sim must pop out need the mouse and camera. Gauge-only profiles keep the
         // window as it is.
         if (profile.Panels.Exists(pp => !pp.IsAppRendered))
@@ -1046,9 +1053,6 @@ public partial class MainWindow : Window
             _restorePinAfterRun = _pinned;
             _pinned = false;
             Topmost = false;
-            // Saved before minimising so the finally block can put back exactly the state the user
-            // had.
-            _preRunWindowState = WindowState;
             WindowState = WindowState.Minimized;
         }
         _cts = new CancellationTokenSource();
@@ -1092,7 +1096,7 @@ public partial class MainWindow : Window
             {
                 // The finally block below still runs after an error, so the window, the hotkey and
                 // the Stop button are restored either way.
-                OnUi(() => SetStatus("Error: " + ex.Message));
+                OnUi(() => { FinishRunProgress(); SetStatus("Error: " + ex.Message); });
             }
             finally
             {
@@ -1438,6 +1442,9 @@ public partial class MainWindow : Window
         }
 
         var (proc, main) = FindXPlaneProcess();
+        // Disposed when the tick ends, so a new Process a second doesn't hold its handle until
+        // collected.
+        using var xplaneProcess = proc;
         if (proc != null)
         {
             foreach (var h in NativeMethods.GetProcessWindows(proc.Id))
