@@ -22,11 +22,11 @@ namespace PanelManager;
 /// </summary>
 public sealed class GaugeWindow : Window
 {
-    private readonly Sim.SimConnectManager _sim;
+    private readonly SimConnectManager _sim;
     private readonly string _gaugeType;
 
     // ---- Heading gauge animated parts ----
-    private System.Windows.UIElement? _headingBugElement;
+    private UIElement? _headingBugElement;
     // When true the TAS card rotates the opposite way; the needle keeps the
     // normal direction.
     private bool _tasCardInvert;
@@ -94,7 +94,7 @@ public sealed class GaugeWindow : Window
 
     private nint _hWnd = IntPtr.Zero;
 
-    public GaugeWindow(Sim.SimConnectManager sim, string gaugeType)
+    public GaugeWindow(SimConnectManager sim, string gaugeType)
     {
         _sim = sim;
         _gaugeType = gaugeType;
@@ -192,7 +192,7 @@ public sealed class GaugeWindow : Window
         Dispatcher.BeginInvoke(new Action(StampPlacement), DispatcherPriority.Loaded);
     }
 
-    private void OnFlightData(object? sender, Sim.SimConnectManager.FlightData fd)
+    private void OnFlightData(object? sender, SimConnectManager.FlightData fd)
     {
         if (_gaugeType == "attitude")
         {
@@ -520,8 +520,8 @@ public sealed class GaugeWindow : Window
         string baseDir = Path.Combine(AppContext.BaseDirectory, "Assets", "gauges", "turn");
         var canvas = NewGaugeCanvas();
 
-        if (TryLoad(Path.Combine(baseDir, "face.png"), out var box))
-            canvas.Children.Add(new Image { Source = box, Width = 800, Height = 800 });
+        if (TryLoad(Path.Combine(baseDir, "face.png"), out var face))
+            canvas.Children.Add(new Image { Source = face, Width = 800, Height = 800 });
         else
         {
             DrawFallbackDial(canvas, null, 0);
@@ -538,12 +538,12 @@ public sealed class GaugeWindow : Window
         }
         else
         {
-            var bg = new System.Windows.Shapes.Ellipse { Width = 44, Height = 44, Fill = MediaBrushes.Black,
+            var ballShape = new System.Windows.Shapes.Ellipse { Width = 44, Height = 44, Fill = MediaBrushes.Black,
                 Stroke = MediaBrushes.White, StrokeThickness = 2, RenderTransform = _ballTranslate };
             // A 44 px ball at left 378 is centered on x = 400, the dial center, when the
             // translation is zero.
-            Canvas.SetLeft(bg, 378); Canvas.SetTop(bg, 560);
-            canvas.Children.Add(bg);
+            Canvas.SetLeft(ballShape, 378); Canvas.SetTop(ballShape, 560);
+            canvas.Children.Add(ballShape);
         }
 
         // Tube glass above the ball.
@@ -551,13 +551,13 @@ public sealed class GaugeWindow : Window
             canvas.Children.Add(new Image { Source = tube, Width = 800, Height = 800 });
 
         // Aircraft symbol, rotated about the dial center.
-        if (TryLoad(Path.Combine(baseDir, "plane.png"), out var planeBg))
+        if (TryLoad(Path.Combine(baseDir, "plane.png"), out var plane))
         {
-            var bgImg = new Image { Source = planeBg, Width = 800, Height = 800 };
+            var planeImg = new Image { Source = plane, Width = 800, Height = 800 };
             _turnSymbolRotation.CenterX = S;
             _turnSymbolRotation.CenterY = S;
-            bgImg.RenderTransform = _turnSymbolRotation;
-            canvas.Children.Add(bgImg);
+            planeImg.RenderTransform = _turnSymbolRotation;
+            canvas.Children.Add(planeImg);
         }
         else
         {
