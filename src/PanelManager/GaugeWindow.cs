@@ -59,9 +59,6 @@ public sealed class GaugeWindow : Window
     private const double S = 400;                        // half of the 800x800 design space (its center)
     private const double Cx = 200, Cy = 200;             // center of the 400x400 vector airspeed design
 
-    // SetWindowPos flags.
-    private const uint SwpNoActivate = 0x0010, SwpShowWindow = 0x0040;
-
     // ---- Animation transforms (one per gauge type) ----
     private readonly RotateTransform _needleRotation = new();
     private readonly RotateTransform _bankRotation = new();
@@ -84,11 +81,11 @@ public sealed class GaugeWindow : Window
     // Turn gauge calibration.
     private double _tcSymbolDegAtStdRate = 20.0;
     private double _tcSymbolMaxDeg = 30.0;
-    private double _tcBallPxPerUnit = 0.85;     // ±127 → ±108 px design
+    private double _tcBallPxPerUnit = BallPxPerUnit;
     private DateTime _tcLastFrame = DateTime.MinValue;
 
     // Attitude calibration.
-    private double _attPxPerDeg = 6.0;
+    private double _attPxPerDeg = AttitudePxPerDeg;
     private double _attMaxPitch = 30.0;
     private double _attSymbolTravelPx = 48.0;
 
@@ -179,7 +176,7 @@ public sealed class GaugeWindow : Window
         // first.
         if (_hWnd == IntPtr.Zero || _tw <= 0) return;
         NativeMethods.SetWindowPos(_hWnd, NativeMethods.HWND_TOPMOST, _tx, _ty, _tw, _th,
-            SwpNoActivate | SwpShowWindow);
+            NativeMethods.SWP_NOACTIVATE | NativeMethods.SWP_SHOWWINDOW);
     }
 
     /// <summary>
