@@ -1,7 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using Microsoft.FlightSimulator.SimConnect;
-using System.Windows.Interop;
-
 namespace PanelManager.Sim {
     /// <summary>
     /// Unknown is the default value (0) for an unset variant.
