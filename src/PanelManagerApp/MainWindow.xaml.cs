@@ -105,7 +105,7 @@ public partial class MainWindow : Window
 
     private double _lastTasCal = double.MinValue;
 
-    // --- X-Plane adapter foundation ---
+    // --- X-Plane adapter ---
     private readonly XPlaneAdapter _xplane = new();
 
     // Latest X-Plane frame, written by the adapter thread and consumed by the UI thread's
@@ -1233,7 +1233,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // --- X-Plane adapter foundation ---
+    // --- X-Plane adapter ---
 
     // Per-render-frame ease: airspeed / attitude / altitude chase X-Plane's values with a
     // first-order lag; big jumps snap. SimConnect, when connected, always wins.
@@ -1466,7 +1466,7 @@ public partial class MainWindow : Window
                     if (h == main) continue;
                     string t = NativeMethods.GetTitle(h);
                     // Empty titles never match; the comparison is a case-insensitive substring.
-                    if (t.Length == 0 || t.Contains(m.WindowTitle, StringComparison.OrdinalIgnoreCase) == false) continue;
+                    if (t.Length == 0 || !t.Contains(m.WindowTitle, StringComparison.OrdinalIgnoreCase)) continue;
                     // If the first matching window can't be adopted, try again next tick.
                     if (!_sequencer.AdoptWindowForPanel(h, m)) break;
                     _xpCaptured.Add(m.Name);
@@ -1567,7 +1567,7 @@ public partial class MainWindow : Window
     }
 
     private void Tab_Click(object sender, RoutedEventArgs e) =>
-        ShowTab(sender == TabGaugesButton ? (UIElement)GaugesTab
+        ShowTab(sender == TabGaugesButton ? GaugesTab
               : sender == TabSettingsButton ? SettingsTab : PanelsTab);
 
     private void ShowTab(UIElement tab)
@@ -1612,8 +1612,7 @@ public partial class MainWindow : Window
         // Tile states are copied out before BuildPanelTiles clears _tiles. Names that no longer
         // exist in the rebuilt set are dropped by SetTileState's lookup.
         var carry = keepStates
-            ? new Dictionary<string, string>(_tiles.ToDictionary(kv => kv.Key, kv => (string)kv.Value.State.Tag!),
-                                             StringComparer.OrdinalIgnoreCase)
+            ? _tiles.ToDictionary(kv => kv.Key, kv => (string)kv.Value.State.Tag!, StringComparer.OrdinalIgnoreCase)
             : null;
         BuildPanelTiles(p, "ready");
         if (carry != null) foreach (var kv in carry) SetTileState(kv.Key, kv.Value);
@@ -1801,7 +1800,7 @@ public partial class MainWindow : Window
 
     private void RefreshGaugesTab()
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         var p = _currentProfile;
         if (p == null)
         {

@@ -114,10 +114,9 @@ public sealed class RunToast : Window
         // Before SourceInitialized there is no HWND to move. The Loaded handler repositions later.
         if (hwnd == IntPtr.Zero)
             return;
-        NativeMethods.RECT wa;
         // With no anchor set yet, fall back to the monitor this window is already on.
         var anchor = _anchorWnd != IntPtr.Zero ? _anchorWnd : hwnd;
-        if (!NativeMethods.GetWorkAreaOfWindowMonitor(anchor, out wa))
+        if (!NativeMethods.GetWorkAreaOfWindowMonitor(anchor, out var wa))
             return;
 
         // Scale by the toast's own DPI. A result of 0 or less falls back to 96, which means 1:1
